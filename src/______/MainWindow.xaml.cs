@@ -52,7 +52,7 @@ namespace 串口通用协议
         {
             //串口
             string[] portNames = SerialPort.GetPortNames();
-            if (portNames != null)
+            if (portNames.Length > 0)
             {
                 foreach (string portName in portNames)
                 {
@@ -73,8 +73,6 @@ namespace 串口通用协议
                 "115200"};
             cbb_broud.ItemsSource = baudrate;
             cbb_broud.SelectedIndex = 0;
-            // Locked to the first entry, so ports always open at 9600.
-            cbb_broud.IsEnabled = false;
         }
 
         private void config()
