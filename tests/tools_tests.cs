@@ -28,7 +28,7 @@ namespace 串口通用协议.Tests
             byte dout;
             Assert.False(tools.HexStringToByte("", out dout));
             Assert.Equal(0, dout);
-            Assert.False(tools.HexStringToByte("ABC", out dout));
+            Assert.False(tools.HexStringToByte("00A", out dout));
             Assert.Equal(0, dout);
             Assert.False(tools.HexStringToByte("zz", out dout));
             Assert.Equal(0, dout);
