@@ -148,12 +148,12 @@ namespace 串口通用协议
                 {
                     if (rxBuf_count > 0)
                     {
+                        rxData = new RxData();
                         rxData.stime = DateTime.Now.ToString("HH:mm:ss:fff");
                         rxData.data = new byte[rxBuf_count];
                         Array.Copy(rxBuf, rxData.data, rxBuf_count);
-                        // rxData is one shared instance. Its data is replaced by a new array
-                        // instead of being refilled, so a frame the UI has not yet handled keeps
-                        // its own bytes.
+                        // Each frame gets its own RxData, so a frame the UI has not yet handled
+                        // keeps its own time and bytes.
                         bgWorker.ReportProgress(0, rxData);
                         rxBuf_count = 0;
                     }
@@ -615,6 +615,10 @@ namespace 串口通用协议
             else if (btnStr == "btn_send")
             {
                 byte[] data = tools.HexStringToByteArray(tb_send.Text);
+                if (data == null)
+                {
+                    return;
+                }
                 // A blank or invalid checksum box appends 0 instead of aborting the send.
                 tools.HexStringToByte(tb_send_crc.Text, out byte crc);
                 byte[] buffers = new byte[data.Length + 1];
@@ -644,6 +648,11 @@ namespace 串口通用协议
                 return;
             }
             byte[] data_byte = tools.HexStringToByteArray(hexStr);
+            if (data_byte == null)
+            {
+                tb_send_crc.Text = "";
+                return;
+            }
             //计算累加和校验
             byte gt = tools.checksum(data_byte, data_byte.Length);
             tb_send_crc.Text = String.Format("{0:X2}", gt);

@@ -10,9 +10,8 @@ namespace 串口通用协议
         public static byte[] HexStringToByteArray(string s)
         {
             s = s.Replace(" ", "");
-            // An odd-length string drops its last nibble, because the buffer holds Length/2 bytes
-            // and the final Substring(i, 2) throws. A bad pair leaves its byte as 0, shows a
-            // message and the loop continues.
+            // An odd-length string or a bad pair shows a message and returns null, so no partial
+            // frame is sent.
             byte[] buffer = new byte[s.Length / 2];
             for (int i = 0; i < s.Length; i += 2)
             {
@@ -23,6 +22,7 @@ namespace 串口通用协议
                 catch (Exception ex)
                 {
                     MessageBox.Show("输入数据错误", "ERROR");
+                    return null;
                 }
             }
             return buffer;
