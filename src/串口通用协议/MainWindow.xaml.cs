@@ -103,8 +103,8 @@ namespace 串口通用协议
         private void progressCharged_Handle(object sender, System.ComponentModel.ProgressChangedEventArgs e)
         {
             //e.UserState 回传过来的数据
-            RxData recStr = (RxData)e.UserState;
-            receive_process(recStr);
+            RxData recData = (RxData)e.UserState;
+            receive_process(recData);
         }
 
         private void doWork_Handle(object sender, DoWorkEventArgs e)

@@ -80,23 +80,23 @@ namespace 串口通用协议
         /// </summary>
         public static int Crc16_IEC13239(byte[] data, int len)
         {
-            int wCRCTable = 0xffff;
+            int wCRC = 0xffff;
             for(int L = 0; L < len; L++)
             {
-                wCRCTable ^= data[L];
+                wCRC ^= data[L];
                 for(int R = 0; R < 8; R++)
                 {
-                    int flag = wCRCTable & 0x0001;
-                    wCRCTable >>= 1;
+                    int flag = wCRC & 0x0001;
+                    wCRC >>= 1;
                     if (flag == 1)
                     {
-                        wCRCTable ^= 0x8408;
+                        wCRC ^= 0x8408;
                     }
                 }
             }
-            wCRCTable ^= 0xffff;
+            wCRC ^= 0xffff;
 
-            return wCRCTable;
+            return wCRC;
         }
 
         /// <summary>
